@@ -114,8 +114,14 @@ public class PhysGrabber : MonoBehaviour
         }
     }
 
+    // A deactivated object cannot be grabbed.
     public void OverrideGrab(PhysGrabObject target, float time, bool grabRelease)
     {
+        if (target.deactivated)
+        {
+            return;
+        }
+
         if (grabbedPhysGrabObject != target)
         {
             Grab(target);
