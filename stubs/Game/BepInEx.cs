@@ -94,7 +94,7 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         internal string Section { get; set; }
-        public string Key { get; internal set; }
+        internal string Key { get; set; }
         internal string Description { get; set; }
 
         internal abstract string GetSerializedValue();

@@ -70,6 +70,7 @@ namespace Photon.Pun
         public static Player LocalPlayer { get; } = new Player { ActorNumber = 1 };
         public static Player MasterClient { get; private set; }
         public static bool IsMasterClient => InRoom && MasterClient == LocalPlayer;
+        /// <summary>Driving only: the players in the room.</summary>
         public static IReadOnlyList<Player> PlayerList => Players;
 
         /// <summary>Driving only: this peer opens a room and is its master.</summary>
@@ -127,6 +128,7 @@ namespace Photon.Pun
             Callback(target => target.OnMasterClientSwitched(player));
         }
 
+        /// <summary>Driving only: the player of that actor number, or null.</summary>
         public static Player Find(int actorNumber) => Players.FirstOrDefault(p => p.ActorNumber == actorNumber);
 
         private static void Enter(Room room, int localActor)
