@@ -22,7 +22,7 @@ namespace Pockets.Patches
             }
 
             int playerKey = PlayerKeys.Local();
-            if (playerKey == int.MinValue)
+            if (playerKey == PlayerKeys.NoPlayer)
             {
                 return;
             }

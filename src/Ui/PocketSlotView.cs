@@ -84,8 +84,8 @@ namespace Pockets.Ui
             }
 
             int playerKey = PlayerKeys.Local();
-            // int.MinValue means there is no local player key yet.
-            if (playerKey == int.MinValue)
+            // NoPlayer means there is no local player key yet.
+            if (playerKey == PlayerKeys.NoPlayer)
             {
                 return null;
             }
