@@ -9,7 +9,7 @@ namespace Pockets.Patches
     /// valuable in it.
     /// </summary>
     [HarmonyPatch(typeof(InventorySpot), nameof(InventorySpot.IsOccupied))]
-    internal static class InventorySpot_Occupied_Patch
+    internal static class InventorySpot_IsOccupied_Patch
     {
         [HarmonyPostfix]
         private static void Postfix(InventorySpot __instance, ref bool __result)

@@ -8,7 +8,7 @@ namespace Pockets.Patches
     /// is redrawn whenever the slot is. The view is attached on first use.
     /// </summary>
     [HarmonyPatch(typeof(InventorySpot), nameof(InventorySpot.UpdateUI))]
-    internal static class InventorySpot_UI_Patch
+    internal static class InventorySpot_UpdateUI_Patch
     {
         [HarmonyPostfix]
         private static void Postfix(InventorySpot __instance)
