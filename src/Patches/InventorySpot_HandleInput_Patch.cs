@@ -63,13 +63,13 @@ namespace Pockets.Patches
                 if (CanSendRequest())
                 {
                     ValuableObject stored = pockets.Valuables[slot];
-                    PocketedValuable record = stored != null
+                    PocketedValuable pocketed = stored != null
                         ? stored.GetComponent<PocketedValuable>()
                         : null;
 
-                    if (record != null)
+                    if (pocketed != null)
                     {
-                        record.RequestRelease(true, 0);
+                        pocketed.RequestRelease(true, 0);
                     }
                     else
                     {

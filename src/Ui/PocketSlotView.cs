@@ -91,14 +91,14 @@ namespace Pockets.Ui
             }
 
             PlayerPockets pockets = PocketsApi.Find(playerKey);
-            int myIndex = spot.inventorySpotIndex;
+            int slot = spot.inventorySpotIndex;
             // The spot index can fall outside the pockets array, so it is checked before indexing.
-            if (pockets == null || myIndex < 0 || myIndex >= pockets.Valuables.Length)
+            if (pockets == null || slot < 0 || slot >= pockets.Valuables.Length)
             {
                 return null;
             }
 
-            return pockets.Valuables[myIndex];
+            return pockets.Valuables[slot];
         }
 
         private void ShowLabel(ValuableObject valuable)
