@@ -41,17 +41,17 @@ namespace Pockets.Net
             size = PocketSize.Tiny;
             return UseHostValues
                 && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(MaxSizeKey, out object value)
-                && value is int
-                && SizePolicy.TryFromGameVolume((int)value, out size);
+                && value is int volume
+                && SizePolicy.TryFromGameVolume(volume, out size);
         }
 
         internal static bool TryGetDropOnDeath(out bool drop)
         {
             // Defaults to dropping when no host value is available.
             drop = true;
-            if (UseHostValues && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(DropOnDeathKey, out object value) && value is bool)
+            if (UseHostValues && PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(DropOnDeathKey, out object value) && value is bool hostDrop)
             {
-                drop = (bool)value;
+                drop = hostDrop;
                 return true;
             }
 

@@ -174,7 +174,7 @@ namespace Pockets.Ui
             {
                 object result = load.Invoke(null, new object[] { texture, bytes });
                 // Any result other than a true bool counts as a failed decode.
-                return result is bool && (bool)result;
+                return result is bool loaded && loaded;
             }
 
             return false;
