@@ -372,9 +372,8 @@ namespace Pockets.Ui
         {
             // With 30 degrees, tan(15°) = 0.268, and the 0.94 inset gives 0.252.
             float halfFov = FieldOfView * 0.5f * Mathf.Deg2Rad;
-            float halfVertical = Mathf.Tan(halfFov) * 0.94f; // Small inset so nothing touches the edge
             // The same limit serves both axes because the render target is square.
-            float half = halfVertical;
+            float half = Mathf.Tan(halfFov) * 0.94f; // Small inset so nothing touches the edge
 
             // The camera looks along -direction; build its basis to project the corners.
             Vector3 back = -direction;
