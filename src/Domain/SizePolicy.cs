@@ -11,7 +11,7 @@ namespace Pockets.Domain
         internal static bool TryFromGameVolume(int gameVolume, out PocketSize size)
         {
             // Game volume 0..6 maps one to one onto PocketSize. Anything else is refused.
-            if (gameVolume < 0 || gameVolume > 6)
+            if (gameVolume < 0 || gameVolume > (int)PocketSize.VeryTall)
             {
                 size = PocketSize.Tiny;
                 return false;
