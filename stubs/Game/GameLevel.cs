@@ -88,8 +88,7 @@ public static class GameLevel
     }
 
     /// <summary>
-    /// Gives every player of the room an avatar (view ID actor * 1000 + 1), the local one included,
-    /// once a level is built.
+    /// Gives every player of the room an avatar, the local one included, once a level is built.
     /// </summary>
     public static void SyncAvatars()
     {
@@ -98,7 +97,7 @@ public static class GameLevel
             return;
         }
 
-        PlayerAvatar.instance.photonView.ViewID = PhotonNetwork.LocalPlayer.ActorNumber * 1000 + 1;
+        PlayerAvatar.instance.photonView.ViewID = AvatarViewId(PhotonNetwork.LocalPlayer);
         foreach (Player player in PhotonNetwork.PlayerList.Where(p => AvatarOf(p) == null))
         {
             AddAvatar(player, new Vector3(2f * player.ActorNumber, 0f, 0f));
@@ -118,12 +117,14 @@ public static class GameLevel
         }
     }
 
+    private static int AvatarViewId(Player player) => player.ActorNumber * 1000 + 1;
+
     private static PlayerAvatar AddAvatar(Player owner, Vector3 position)
     {
         GameObject body = new GameObject(owner == PhotonNetwork.LocalPlayer ? "Player" : "Player " + owner.ActorNumber) { layer = LayerMask.NameToLayer("Player") };
         body.transform.position = position;
         PhotonView view = body.AddComponent<PhotonView>();
-        view.ViewID = owner.ActorNumber * 1000 + 1;
+        view.ViewID = AvatarViewId(owner);
         view.Owner = owner;
         PlayerAvatar avatar = body.AddComponent<PlayerAvatar>();
         avatar.physGrabber = body.AddComponent<PhysGrabber>();
