@@ -158,11 +158,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             ConfigEntry<T> entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, Value = defaultValue };
-            if (fileValues.TryGetValue(section + "." + key, out string text))
-            {
-                entry.SetSerializedValue(text);
-            }
-
+            ApplyFileValue(entry);
             entries.Add(entry);
             return entry;
         }
@@ -175,10 +171,7 @@ namespace BepInEx.Configuration
             ReadFile();
             foreach (ConfigEntryBase entry in entries)
             {
-                if (fileValues.TryGetValue(entry.Section + "." + entry.Key, out string text))
-                {
-                    entry.SetSerializedValue(text);
-                }
+                ApplyFileValue(entry);
             }
         }
 
@@ -197,6 +190,14 @@ namespace BepInEx.Configuration
                 }
 
                 writer.WriteLine();
+            }
+        }
+
+        private void ApplyFileValue(ConfigEntryBase entry)
+        {
+            if (fileValues.TryGetValue(entry.Section + "." + entry.Key, out string text))
+            {
+                entry.SetSerializedValue(text);
             }
         }
 
