@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's maths types (vectors, rotations, matrices, bounds, colours). The sums
 // are real; matrices and rotations are done by System.Numerics.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using N = System.Numerics;
 
@@ -144,6 +145,18 @@ namespace UnityEngine
         public Vector3 extents { get; set; }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
+
+        /// <summary>Stand-in only: the box's eight corners.</summary>
+        internal IEnumerable<Vector3> Corners()
+        {
+            for (int i = 0; i < 8; i++)
+            {
+                yield return center + new Vector3(
+                    (i & 1) == 0 ? -extents.x : extents.x,
+                    (i & 2) == 0 ? -extents.y : extents.y,
+                    (i & 4) == 0 ? -extents.z : extents.z);
+            }
+        }
 
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 

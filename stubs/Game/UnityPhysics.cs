@@ -20,10 +20,9 @@ namespace UnityEngine
             {
                 Matrix4x4 matrix = transform.localToWorldMatrix;
                 Bounds world = new Bounds(matrix.MultiplyPoint3x4(center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
+                foreach (Vector3 corner in new Bounds(center, size).Corners())
                 {
-                    Vector3 corner = new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f);
-                    world.Encapsulate(matrix.MultiplyPoint3x4(center + new Vector3(corner.x * size.x, corner.y * size.y, corner.z * size.z)));
+                    world.Encapsulate(matrix.MultiplyPoint3x4(corner));
                 }
 
                 return world;

@@ -106,14 +106,9 @@ namespace UnityEngine
                     continue;
                 }
 
-                Bounds local = draw.Mesh.bounds;
                 float left = float.MaxValue, right = float.MinValue, bottom = float.MaxValue, top = float.MinValue;
-                for (int i = 0; i < 8; i++)
+                foreach (Vector3 corner in draw.Mesh.bounds.Corners())
                 {
-                    Vector3 corner = local.center + new Vector3(
-                        (i & 1) == 0 ? -local.extents.x : local.extents.x,
-                        (i & 2) == 0 ? -local.extents.y : local.extents.y,
-                        (i & 4) == 0 ? -local.extents.z : local.extents.z);
                     Vector3 point = view.MultiplyPoint3x4(draw.Matrix.MultiplyPoint3x4(corner));
                     float depth = Mathf.Max(point.z, nearClipPlane);
                     float x = (point.x / (depth * tanHalf * aspect) * 0.5f + 0.5f) * target.width;
